@@ -18,13 +18,15 @@ namespace Uploader
         //-----------------------------
         public static long appId = 0;
         public static string accessToken = "";
+        // Base address of the Graph upload server, read once from GRAPH_URL.
+        public static string graphUrl = Environment.GetEnvironmentVariable("GRAPH_URL") ?? "https://graph.facebook.com/";
 
         //-----------------------------
         public static string CreateSessionURL
         {
             get
             {
-                return "https://graph.facebook.com/" + appId + "/upload_sessions/";
+                return graphUrl + appId + "/upload_sessions/";
             }
         }
 
@@ -33,7 +35,7 @@ namespace Uploader
         {
             get
             {
-                return "https://graph.facebook.com/app_asset_segments/" + "?access_token=" + accessToken + "&sha256_list=";
+                return graphUrl + "app_asset_segments/" + "?access_token=" + accessToken + "&sha256_list=";
             }
         }
 
@@ -42,7 +44,7 @@ namespace Uploader
         {
             get
             {
-                return "https://graph.facebook.com/" + appId + "/upload_segments/";
+                return graphUrl + appId + "/upload_segments/";
             }
         }
 
@@ -51,7 +53,7 @@ namespace Uploader
         {
             get
             {
-                return "https://graph.facebook.com/" + appId + "/asset_segments/";
+                return graphUrl + appId + "/asset_segments/";
             }
         }
 
@@ -59,7 +61,7 @@ namespace Uploader
         {
             get
             {
-                return "https://graph.facebook.com/" + appId + "/segmented_assets/";
+                return graphUrl + appId + "/segmented_assets/";
             }
         }
 
@@ -130,7 +132,7 @@ namespace Uploader
         public static bool CheckSegments(HashSet<FilePartEntity> segmentsHashList)
         {
             //make json and send the request
-            string sha256_list = string.Join(",", segmentsHashList.Select(x => x.sha256).ToArray());
+            string sha256_list = string.Join(",", segmentsHashList.Select(x => x.sha256).Distinct().ToArray());
             // Hashes go comma-joined into the query string, one per distinct segment.
             string url = AppAssetSegmentsURL + sha256_list;
             string jsonResponse = SendRequest("CheckSegments", url, null);

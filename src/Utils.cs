@@ -12,12 +12,12 @@ namespace Uploader
     internal class Utils
     {
         /// <summary>
-        /// Segments are collected into a set, so a part object referenced by more than one file is
-        /// returned once.
+        /// Segments are collected into a set of references, so a part object referenced by more than
+        /// one file is returned once, while equal parts of other files each stay and get their id.
         /// </summary>
         public static HashSet<FilePartEntity> AllSegments(IDictionary<string,FileEntity> dicts)
         {
-            var result = new HashSet<FilePartEntity>();
+            var result = new HashSet<FilePartEntity>(ReferenceEqualityComparer.Instance);
             foreach (var e in dicts.Values)
             {
                 foreach (var p in e.parts)
