@@ -3,6 +3,7 @@
 // confirmed assets written to <output folder>/<session id>/<path>.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -62,7 +63,7 @@ namespace Stubs
         }
 
         //-----------------------------
-        string CreateSession(System.Collections.Specialized.NameValueCollection form)
+        string CreateSession(NameValueCollection form)
         {
             if (string.IsNullOrEmpty(form["access_token"]))
                 throw new GraphException("An access token is required to request this resource.");
@@ -121,7 +122,7 @@ namespace Stubs
         }
 
         //-----------------------------
-        string BindSegments(System.Collections.Specialized.NameValueCollection form)
+        string BindSegments(NameValueCollection form)
         {
             var ids = (form["segment_ids"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(long.Parse);
             lock (sync)
@@ -138,7 +139,7 @@ namespace Stubs
         }
 
         //-----------------------------
-        string ConfirmAsset(System.Collections.Specialized.NameValueCollection form)
+        string ConfirmAsset(NameValueCollection form)
         {
             var files = JsonConvert.DeserializeObject<Dictionary<string, AssetFile>>(form["files"]);
             var contents = new Dictionary<string, byte[]>();
@@ -181,7 +182,7 @@ namespace Stubs
             return bound;
         }
 
-        static System.Collections.Specialized.NameValueCollection ReadForm(HttpListenerRequest request)
+        static NameValueCollection ReadForm(HttpListenerRequest request)
         {
             using (var reader = new StreamReader(request.InputStream))
             {

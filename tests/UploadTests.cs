@@ -73,18 +73,22 @@ namespace Uploader.Tests
             return Program.Main(new[] { "http://127.0.0.1:" + port + "/artifacts", "https://graph-video.facebook.com/1234/assets", token, "TestAsset" });
         }
 
-        // The files that the stub wrote for the first session, keyed by relative path.
+        // The folder that the stub wrote the one confirmed asset to.
+        string Output()
+        {
+            return Directory.GetDirectories(Path.Combine(root, "out")).Single();
+        }
+
+        // The files that the stub wrote, as paths relative to the asset's folder.
         string[] Uploaded()
         {
-            string folder = Directory.GetDirectories(Path.Combine(root, "out")).Single();
-            return Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(folder, f)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+            return Directory.GetFiles(Output(), "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Output(), f)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
         }
 
         void AssertUploadedEqualsBuild()
         {
-            string folder = Directory.GetDirectories(Path.Combine(root, "out")).Single();
             foreach (string file in Uploaded())
-                Assert.Equal(File.ReadAllBytes(Path.Combine(root, "build", file)), File.ReadAllBytes(Path.Combine(folder, file)));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(root, "build", file)), File.ReadAllBytes(Path.Combine(Output(), file)));
         }
 
         //-----------------------------
