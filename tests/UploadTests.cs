@@ -82,13 +82,15 @@ namespace Uploader.Tests
         // The files that the stub wrote, as paths relative to the asset's folder.
         string[] Uploaded()
         {
-            return Directory.GetFiles(Output(), "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Output(), f)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+            string folder = Output();
+            return Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(folder, f)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
         }
 
         void AssertUploadedEqualsBuild()
         {
+            string folder = Output();
             foreach (string file in Uploaded())
-                Assert.Equal(File.ReadAllBytes(Path.Combine(root, "build", file)), File.ReadAllBytes(Path.Combine(Output(), file)));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(root, "build", file)), File.ReadAllBytes(Path.Combine(folder, file)));
         }
 
         //-----------------------------
