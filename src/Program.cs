@@ -44,7 +44,8 @@ namespace Uploader
         /// <summary>
         /// Steps run in order: session, server-side check, upload of missing segments, segment
         /// registration, then confirmation. The report is built after DoUpload so it carries the
-        /// new ids. On success this returns the scan error count.
+        /// new ids. On success this returns the scan error count, as it does for a path that is
+        /// neither file nor folder, before any request.
         /// </summary>
         public static int Upload(UnityIntercom intercom, string path, string accessToken, long appId, string assetType, string description)
         {
@@ -54,6 +55,8 @@ namespace Uploader
 
             //Map: source dir + all subfolders => AllFiles[ sha ] = FileEntry + FileParts
             IDictionary<string, FileEntity> allFiles = CreateFilesDictionary(path, out errors);
+            if (allFiles == null)
+                return errors;
 
             //All file parts
             var allSegments = Utils.AllSegments(allFiles);

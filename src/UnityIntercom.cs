@@ -13,7 +13,7 @@ namespace Uploader
 
         public Artifacts RequestArtifacts()
         {
-            WebClient client = new WebClient();
+            using WebClient client = new WebClient();
             string json = "-";
 
             try

@@ -30,7 +30,7 @@ namespace Uploader
         /// </summary>
         public string POSTSegment(string url, NameValueCollection data, byte[] segmentData)
         {
-            var responseBytes = UploadFile.UploadFiles(FB.UploadSegmentsURL, segmentData, data);
+            var responseBytes = UploadFile.UploadFiles(url, segmentData, data);
             return Encoding.UTF8.GetString(responseBytes);
         }
 
