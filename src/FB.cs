@@ -274,7 +274,7 @@ namespace Uploader
             return info.success;
         }
 
-        public static bool ConfirmUpload(long sessionId, System.Collections.Generic.Dictionary<string, FileEntityConfirmReport> confirmDict, string assetType, string description)
+        public static bool ConfirmUpload(long sessionId, Dictionary<string, FileEntityConfirmReport> confirmDict, string assetType, string description)
         {
             //---------------------
             string sConfirmDict = "{}";
@@ -284,19 +284,19 @@ namespace Uploader
 
             // The files field is the JSON map from relative path to hash and segment ids, wrapped
             // in newlines. A null map sends {}.
-            string gradleFilesParameter = Environment.NewLine +
+            string filesParameter = Environment.NewLine +
                                     sConfirmDict +
                                     Environment.NewLine;
 
             //---------------------
-            var gets = new NameValueCollection();
-            gets["access_token"] = accessToken;
-            gets["session_id"] = sessionId.ToString();
-            gets["description"] = description;
-            gets["asset_type"] = assetType;
-            gets["files"] = gradleFilesParameter;
+            var data = new NameValueCollection();
+            data["access_token"] = accessToken;
+            data["session_id"] = sessionId.ToString();
+            data["description"] = description;
+            data["asset_type"] = assetType;
+            data["files"] = filesParameter;
             //send request
-            string jsonResponse = SendRequest("ConfirmUpload", SegmentedAssetURL, gets, null);
+            string jsonResponse = SendRequest("ConfirmUpload", SegmentedAssetURL, data, null);
 
             StatusResponse info = Utils.FromJSON<StatusResponse>(jsonResponse);
             if ((info == null) || (!info.success))

@@ -81,7 +81,7 @@ namespace Uploader
                 FB.AssetSegments(sessionID, allSegmentIds);
 
                 // Report successful uploads via grouping by file
-                var report = new System.Collections.Generic.Dictionary<string, FileEntityConfirmReport>();
+                var report = new Dictionary<string, FileEntityConfirmReport>();
                 foreach (var file in allFiles)
                 {
                     report[file.Key] = file.Value.Report();
