@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 
 namespace Uploader
@@ -39,9 +40,7 @@ namespace Uploader
             // Segment ids follow part order, and a part without an id contributes 0.
             var r = new FileEntityConfirmReport();
             r.sha256 = sha256;
-            r.segments = System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Select(parts, x => x.segmentId)
-            );
+            r.segments = parts.Select(x => x.segmentId).ToArray();
             return r;
         }
 

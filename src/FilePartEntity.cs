@@ -56,12 +56,12 @@ namespace Uploader
         /// Hashes from the stream's current position to its end, so the stream must be at the
         /// start. The part covers the whole file.
         /// </summary>
-        public static FilePartEntity CreateOnePart(FileEntity result, FileStream fileStream)
+        public static FilePartEntity CreateOnePart(FileEntity parent, FileStream fileStream)
         {
             var part = new FilePartEntity();
-            part.parent = result;
+            part.parent = parent;
             part.offset = 0;
-            part.size = result.size;
+            part.size = parent.size;
             part.sha256 = Utils.sha256(fileStream);
             return part;
         }
@@ -117,13 +117,11 @@ namespace Uploader
             if (size == 0)
                 return new byte[0];
 
-            long localOffset = offset;
-
             try
             {
                 using (FileStream fileStream = File.OpenRead(parent.fullPath))
                 {
-                    fileStream.Seek(localOffset, SeekOrigin.Begin);
+                    fileStream.Seek(offset, SeekOrigin.Begin);
                     return Utils.ReadBytes(fileStream, size);
                 }
             }
