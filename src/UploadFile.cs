@@ -57,7 +57,7 @@ namespace Uploader
             string boundary = "---------------------------" + DateTime.UtcNow.Ticks.ToString("x", System.Globalization.NumberFormatInfo.InvariantInfo);
             request.ContentType = "multipart/form-data; boundary=" + boundary;
             // No timeout, so a slow upload of a segment of up to 10 MB is not cut off.
-            request.Timeout = -1;// Timeout.Infinite; //no timeout
+            request.Timeout = System.Threading.Timeout.Infinite;
 
             using (Stream requestStream = request.GetRequestStream())
             {

@@ -162,7 +162,7 @@ namespace Uploader
                 return "null";
             try
             {
-                var sr = Utils.FromJSON < StatusResponse>(json);
+                var sr = Utils.FromJSON<StatusResponse>(json);
                 if (sr == null)
                     return json;
                 // The raw body is appended so the server text stays visible even when parsing
